@@ -48,7 +48,7 @@ public class LauncherTests
         return (T)typeof(CardWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
     }
 
-    // Waits until the status starts with the text, then hands the window's state back.
+    // Waits up to 30 s for the status to start with the text.
     static void Until(CardWindow window, string status)
     {
         for (var i = 0; i < 300 && !On(window, () => Field<Label>(window, "status").Text).StartsWith(status); i++) Thread.Sleep(100);
@@ -64,6 +64,12 @@ public class LauncherTests
         return path;
     }
 
+    static bool Answers()
+    {
+        try { using (new WebClient().OpenRead("http://127.0.0.1:18795/api/health")) return true; }
+        catch (WebException) { return false; }
+    }
+
     [Fact]
     public void ReusesRunningServerAndCopiesBroadcastAddress()
     {
@@ -71,11 +77,11 @@ public class LauncherTests
         info.EnvironmentVariables["CARD_DRAW_PORT"] = "18795";
         info.EnvironmentVariables["CARD_DRAW_TEST"] = "launcher-tests";
         // Mono opens a URL as a path below the working folder: this script stands in for the browser.
-        var browser = Temporary();
-        Directory.CreateDirectory(Path.Combine(browser, "http:", "127.0.0.1:18795"));
-        File.WriteAllText(Path.Combine(browser, "http:", "127.0.0.1:18795", "admin.html"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/opened\"\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(browser, "http:", "127.0.0.1:18795", "admin.html") + "\"").WaitForExit();
-        Environment.CurrentDirectory = browser;
+        Environment.CurrentDirectory = Temporary();
+        var browser = Path.GetFullPath("http://127.0.0.1:18795/admin.html");
+        Directory.CreateDirectory(Path.GetDirectoryName(browser));
+        File.WriteAllText(browser, "#!/bin/sh\ntouch \"$0.opened\"\n");
+        Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
         using (var server = Process.Start(info))
         {
             try
@@ -84,7 +90,7 @@ public class LauncherTests
                 var window = Show();
                 Until(window, "카드뽑기가 이미 실행 중이에요.");
                 Assert.True(Enabled(window, "admin") && Enabled(window, "copy"));
-                Assert.True(File.Exists(Path.Combine(browser, "http:", "127.0.0.1:18795", "opened")));
+                Assert.True(File.Exists(browser + ".opened"));
                 On(window, () => { Field<Button>(window, "copy").PerformClick(); return 0; });
                 Assert.Equal("http://127.0.0.1:18795/broadcast.html?v=1.1.2", On(window, () => Clipboard.GetText()));
                 Until(window, "송출 주소를 복사했어요.");
@@ -92,12 +98,6 @@ public class LauncherTests
             }
             finally { server.Kill(); server.WaitForExit(); }
         }
-    }
-
-    static bool Answers()
-    {
-        try { using (new WebClient().OpenRead("http://127.0.0.1:18795/api/health")) return true; }
-        catch (WebException) { return false; }
     }
 
     [Fact]
