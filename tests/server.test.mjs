@@ -13,7 +13,7 @@ function start(folder = source, env = { CARD_DRAW_TEST: 'node-tests' }, port = n
   const child = spawn('node', ['server.mjs'], { cwd: folder, env: { ...process.env, ...env, CARD_DRAW_PORT: String(port) } });
   const url = `http://127.0.0.1:${port}`;
   return new Promise((resolve, reject) => {
-    child.stdout.once('data', () => resolve({ url, child, stop: () => new Promise(done => { child.once('exit', done); child.kill(); }) }));
+    child.stdout.once('data', () => resolve({ url, stop: () => new Promise(done => { child.once('exit', done); child.kill(); }) }));
     child.once('exit', code => reject(new Error(`server exited with ${code}`)));
   });
 }
@@ -70,7 +70,7 @@ test('draws follow the probabilities with rising numbers, and no cards means no 
 test('saved cards survive a restart, and a test run writes nothing', async () => {
   const folder = mkdtempSync(join(tmpdir(), 'card-draw-'));
   cpSync(join(source, 'server.mjs'), join(folder, 'server.mjs'));
-  let server = await start(folder, { CARD_DRAW_TEST: 'node-tests' });
+  let server = await start(folder);
   await call(`${server.url}/api/cards`, 'PUT', twoCards);
   await server.stop();
   assert.equal(existsSync(join(folder, 'cards.json')), false);
