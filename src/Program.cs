@@ -83,9 +83,8 @@ sealed class CardWindow : Form
 
     Button Button(string text, int x, int y, int width)
     {
-        var button = new Button { Text = text, Left = x, Top = y, Width = width, Height = 43, Enabled = false,
+        return new Button { Text = text, Left = x, Top = y, Width = width, Height = 43, Enabled = false,
             FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(75, 44, 70), ForeColor = Color.FromArgb(255, 225, 242) };
-        return button;
     }
     void Status(string text)
     {
@@ -107,7 +106,7 @@ sealed class CardWindow : Form
     {
         try
         {
-            var request = (HttpWebRequest)WebRequest.Create(Origin + "/api/health");
+            var request = WebRequest.Create(Origin + "/api/health");
             request.Timeout = 700; request.Proxy = null;
             using (var response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
