@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 static class Program
@@ -127,18 +128,18 @@ sealed class CardWindow : Form
 
     void OpenAdmin() { try { Process.Start(Origin + "/admin.html"); } catch { status.Text = "브라우저에서 " + Origin + "/admin.html 을 열어주세요."; } }
 
-    async System.Threading.Tasks.Task Start()
+    async Task Start()
     {
         try
         {
             if (!File.Exists(Path.Combine(root, "server.mjs"))) throw new Exception("압축을 모두 풀고 폴더 안의 실행 파일을 켜주세요.");
             // Healthy can block for up to 700 ms, so it runs off the UI thread.
-            if (await System.Threading.Tasks.Task.Run(() => Healthy()))
+            if (await Task.Run(() => Healthy()))
             {
                 // A server already answering on the port is reused, and no runtime is prepared.
                 started = true; status.Text = "카드뽑기가 이미 실행 중이에요."; admin.Enabled = copy.Enabled = true; progress.Visible = false; OpenAdmin(); return;
             }
-            var node = await System.Threading.Tasks.Task.Run(() => PrepareRuntime());
+            var node = await Task.Run(() => PrepareRuntime());
             var info = new ProcessStartInfo(node, "\"" + Path.Combine(root, "server.mjs") + "\"")
             { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true };
             info.EnvironmentVariables["CARD_DRAW_PORT"] = port.ToString();
@@ -152,11 +153,11 @@ sealed class CardWindow : Form
             // most about 36 s.
             for (var i = 0; i < 40; i++)
             {
-                if (await System.Threading.Tasks.Task.Run(() => Healthy())) { started = true; break; }
+                if (await Task.Run(() => Healthy())) { started = true; break; }
                 // A server that exits early, for example because the port is taken, fails at once
                 // instead of waiting out the loop.
                 if (service.HasExited) throw new Exception("카드뽑기를 실행하지 못했어요. 이미 열려 있는 카드뽑기 프로그램을 확인해 주세요.");
-                await System.Threading.Tasks.Task.Delay(200);
+                await Task.Delay(200);
             }
             if (!started) throw new Exception("카드뽑기 연결을 확인하지 못했어요. 잠시 후 다시 실행해 주세요.");
             status.Text = "준비됐어요! 관리자에서 카드와 확률을 설정해 주세요.";
