@@ -186,42 +186,40 @@ sealed class CardWindow : Form
         try
         {
             using (var output = File.Create(part))
-                using (var client = new WebClient())
+            {
+                for (var i = 0; i < RuntimeParts.Length; i++)
                 {
-                    client.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) TelviTia/1.0";
-                    for (var i = 0; i < RuntimeParts.Length; i++)
+                    Status("처음 실행 준비 중 · " + (i + 1) + " / " + RuntimeParts.Length);
+                    byte[] bytes = null;
+                    for (var attempt = 0; attempt < 3; attempt++)
                     {
-                        Status("처음 실행 준비 중 · " + (i + 1) + " / " + RuntimeParts.Length);
-                        byte[] bytes = null;
-                        for (var attempt = 0; attempt < 3; attempt++)
+                        try
                         {
-                            try
+                            var request = (HttpWebRequest)WebRequest.Create(RuntimeParts[i]);
+                            request.Timeout = 300000; request.ReadWriteTimeout = 300000; request.Proxy = null;
+                            request.UserAgent = "Mozilla/5.0 TelviTia/1.1.2";
+                            using (var response = request.GetResponse())
+                            using (var stream = response.GetResponseStream())
+                            using (var memory = new MemoryStream())
                             {
-                                var request = (HttpWebRequest)WebRequest.Create(RuntimeParts[i]);
-                                request.Timeout = 300000; request.ReadWriteTimeout = 300000; request.Proxy = null;
-                                request.UserAgent = "Mozilla/5.0 TelviTia/1.1.2";
-                                using (var response = request.GetResponse())
-                                using (var stream = response.GetResponseStream())
-                                using (var memory = new MemoryStream())
-                                {
-                                    stream.CopyTo(memory);
-                                    bytes = memory.ToArray();
-                                }
-                                break;
+                                stream.CopyTo(memory);
+                                bytes = memory.ToArray();
                             }
-                            catch (WebException)
-                            {
-                                // Each part gets three attempts, 1 s apart. Only WebException is
-                                // retried.
-                                if (attempt == 2) throw new Exception("준비 파일을 받지 못했어요. 인터넷 연결을 확인한 뒤 다시 실행해 주세요.");
-                                Status("준비 파일 연결을 다시 시도하고 있어요…"); Thread.Sleep(1000);
-                            }
+                            break;
                         }
-                        // Parts are appended in order into one file, and the gzip stream is read
-                        // across their joined bytes, so the order matters.
-                        output.Write(bytes, 0, bytes.Length);
+                        catch (WebException)
+                        {
+                            // Each part gets three attempts, 1 s apart. Only WebException is
+                            // retried.
+                            if (attempt == 2) throw new Exception("준비 파일을 받지 못했어요. 인터넷 연결을 확인한 뒤 다시 실행해 주세요.");
+                            Status("준비 파일 연결을 다시 시도하고 있어요…"); Thread.Sleep(1000);
+                        }
                     }
+                    // Parts are appended in order into one file, and the gzip stream is read
+                    // across their joined bytes, so the order matters.
+                    output.Write(bytes, 0, bytes.Length);
                 }
+            }
             using (var source = File.OpenRead(part))
             using (var gzip = new GZipStream(source, CompressionMode.Decompress))
             using (var destination = File.Create(extracted))
